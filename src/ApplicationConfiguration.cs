@@ -1,0 +1,13 @@
+/// <summary>
+/// Applies process-wide Windows Forms settings (visual styles, GDI text rendering, system-aware DPI
+/// scaling), which must run before any window is created.
+/// </summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        System.Windows.Forms.Application.EnableVisualStyles();
+        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
+    }
+}
