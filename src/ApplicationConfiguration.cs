@@ -1,6 +1,6 @@
 /// <summary>
-/// Applies process-wide Windows Forms settings (visual styles, GDI text rendering, system-aware DPI
-/// scaling), which must run before any window is created.
+/// Applies process-wide Windows Forms settings (visual styles, GDI text rendering), which must run
+/// before any window is created.
 /// </summary>
 internal static class ApplicationConfiguration
 {
@@ -8,6 +8,5 @@ internal static class ApplicationConfiguration
     {
         System.Windows.Forms.Application.EnableVisualStyles();
         System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
-        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.SystemAware);
     }
 }

@@ -87,10 +87,10 @@ public sealed partial class LauncherEngine
     }
 
     /// <summary>
-    /// ProcessPath can be null, in which case the base directory is used instead. The self-update
+    /// The launcher's own exe (under Mono the process path is the mono binary). The self-update
     /// names (.new, .old) and the config location are all built from this value.
     /// </summary>
-    public static string ExecutablePath => Environment.ProcessPath ?? AppContext.BaseDirectory;
+    public static string ExecutablePath => typeof(LauncherEngine).Assembly.Location;
     public static string ExecutableDirectory => Path.GetDirectoryName(ExecutablePath) ?? AppContext.BaseDirectory;
     /// <summary>
     /// Settings live beside the executable rather than in a per-user folder, so every account that
@@ -244,7 +244,7 @@ public sealed partial class LauncherEngine
         using var response = await _http.GetAsync(finalUrl, HttpCompletionOption.ResponseHeadersRead, ct);
         response.EnsureSuccessStatusCode();
 
-        await using var stream = await response.Content.ReadAsStreamAsync(ct);
+        using var stream = await response.Content.ReadAsStreamAsync(ct);
         var manifest = await JsonSerializer.DeserializeAsync<UpdateManifest>(stream, JsonOptions, ct);
         // A body of JSON null deserializes to null and becomes InvalidDataException; malformed
         // JSON throws JsonException instead.
@@ -272,7 +272,7 @@ public sealed partial class LauncherEngine
                 return null;
             }
 
-            await using var stream = await response.Content.ReadAsStreamAsync(timeoutCts.Token);
+            using var stream = await response.Content.ReadAsStreamAsync(timeoutCts.Token);
             return await JsonSerializer.DeserializeAsync<TelemetryResponse>(stream, JsonOptions, timeoutCts.Token);
         }
         catch
@@ -451,7 +451,7 @@ public sealed partial class LauncherEngine
             Marshal.Copy(bytes, 0, buffer.pbData, bytes.Length);
             // The description string is stored inside the blob and does not affect whether
             // decryption succeeds.
-            if (!CryptProtectData(ref buffer, "ArenaPvPCabinet", nint.Zero, nint.Zero, nint.Zero, 0x01, out output))
+            if (!CryptProtectData(ref buffer, "ArenaPvPCabinet", IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0x01, out output))
             {
                 return "";
             }
@@ -466,11 +466,11 @@ public sealed partial class LauncherEngine
         }
         finally
         {
-            if (buffer.pbData != nint.Zero)
+            if (buffer.pbData != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(buffer.pbData);
             }
-            if (output.pbData != nint.Zero)
+            if (output.pbData != IntPtr.Zero)
             {
                 LocalFree(output.pbData);
             }
@@ -504,7 +504,7 @@ public sealed partial class LauncherEngine
         try
         {
             Marshal.Copy(encrypted, 0, buffer.pbData, encrypted.Length);
-            if (!CryptUnprotectData(ref buffer, nint.Zero, nint.Zero, nint.Zero, nint.Zero, 0x01, out output))
+            if (!CryptUnprotectData(ref buffer, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0x01, out output))
             {
                 return "";
             }
@@ -520,11 +520,11 @@ public sealed partial class LauncherEngine
         }
         finally
         {
-            if (buffer.pbData != nint.Zero)
+            if (buffer.pbData != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(buffer.pbData);
             }
-            if (output.pbData != nint.Zero)
+            if (output.pbData != IntPtr.Zero)
             {
                 LocalFree(output.pbData);
             }
@@ -855,8 +855,8 @@ public sealed partial class LauncherEngine
             // Without a Content-Length header the manifest size is used. If both are zero,
             // progress sits halfway through this file's range.
             var contentLength = response.Content.Headers.ContentLength ?? expectedSize;
-            await using var remoteStream = await response.Content.ReadAsStreamAsync(ct);
-            await using var fileStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true);
+            using var remoteStream = await response.Content.ReadAsStreamAsync(ct);
+            using var fileStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true);
 
             var buffer = new byte[81920];
             long totalRead = 0;
@@ -890,7 +890,7 @@ public sealed partial class LauncherEngine
             }
 
             // Flushes and closes the FileShare.None handle before the file is reopened for hashing
-            // and moved; the later await using dispose then does nothing.
+            // and moved; the later using dispose then does nothing.
             await fileStream.DisposeAsync();
 
             // An empty expected hash skips verification entirely.
@@ -1014,8 +1014,8 @@ public sealed partial class LauncherEngine
     public static async Task<string> ComputeSha256Async(string filePath, CancellationToken ct)
     {
         using var sha = SHA256.Create();
-        await using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, useAsync: true);
-        var hash = await sha.ComputeHashAsync(stream, ct);
+        using var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, useAsync: true);
+        var hash = await Task.Run(() => sha.ComputeHash(stream), ct);
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
 
@@ -1081,7 +1081,7 @@ public sealed partial class LauncherEngine
         using var response = await _http.GetAsync(finalUrl, HttpCompletionOption.ResponseHeadersRead, ct);
         response.EnsureSuccessStatusCode();
 
-        await using var stream = await response.Content.ReadAsStreamAsync(ct);
+        using var stream = await response.Content.ReadAsStreamAsync(ct);
         var manifest = await JsonSerializer.DeserializeAsync<ClientInstallManifest>(stream, JsonOptions, ct);
         if (manifest is null || manifest.Packs.Count == 0)
         {
@@ -1366,8 +1366,8 @@ public sealed partial class LauncherEngine
                         var contentLength = expectedSize > 0 ? expectedSize : existingLen + (response.Content.Headers.ContentLength ?? 0);
 
                         FileMode fileMode = resumed ? FileMode.Append : FileMode.Create;
-                        await using var remoteStream = await response.Content.ReadAsStreamAsync(ct);
-                        await using var fileStream = new FileStream(partPath, fileMode, FileAccess.Write, FileShare.None, 262144, useAsync: true);
+                        using var remoteStream = await response.Content.ReadAsStreamAsync(ct);
+                        using var fileStream = new FileStream(partPath, fileMode, FileAccess.Write, FileShare.None, 262144, useAsync: true);
 
                         var buffer = new byte[262144];
                         long sessionBytes = 0;
