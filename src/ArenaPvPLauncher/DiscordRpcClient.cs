@@ -196,8 +196,6 @@ public sealed class DiscordRpcClient : IDisposable
                 pipe = new NamedPipeClientStream(".", $"discord-ipc-{index}", PipeDirection.InOut, PipeOptions.None);
                 // Short timeout: Discord is optional; avoid blocking the launcher UI for long.
                 pipe.Connect(200);
-                pipe.ReadTimeout = 500;
-                pipe.WriteTimeout = 500;
                 // Assigned before the handshake because SendFrameLocked and TryReadFrameLocked use
                 // the field, not the local.
                 _pipe = pipe;
