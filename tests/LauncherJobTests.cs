@@ -149,4 +149,14 @@ public sealed class LauncherJobTests : IDisposable
         Assert.Equal("1.0 KB", LauncherEngine.FormatBytes(1024));
         Assert.NotEqual(LauncherEngine.FormatEta(TimeSpan.FromSeconds(30)), LauncherEngine.FormatEta(TimeSpan.FromHours(2)));
     }
+
+    [Fact]
+    public void Language_SwitchesLabelsAndLinks()
+    {
+        LauncherI18n.SetLanguage(" ES ");
+        Assert.Equal("Salir", LauncherI18n.T("Sign out", "Salir"));
+        Assert.Equal("http://x/news?id=3&lang=es", LauncherI18n.AppendLangParam("http://x/news?id=3"));
+        LauncherI18n.SetLanguage("es-ES");
+        Assert.Equal("http://x/news", LauncherI18n.AppendLangParam("http://x/news"));
+    }
 }
