@@ -87,10 +87,14 @@ public sealed class LauncherJobTests : IDisposable
     }
 
     [Fact]
-    public async Task ClientInstall_ThenFileCheck_UpdatesAndDeletes()
+    public async Task ClientInstall_ResumesThenFileCheck_UpdatesAndDeletes()
     {
-        AddPack("base", "Maps/a.txt", "SysTextures/a.txt", "Textures/a.txt", "Animations/a.txt", "system/notes.txt");
+        var zip = AddPack("base", "Maps/a.txt", "SysTextures/a.txt", "Textures/a.txt", "Animations/a.txt", "system/notes.txt");
         var target = Path.Combine(_data, "game");
+        // An interrupted download left the first half of the pack; the install resumes it.
+        var bytes = File.ReadAllBytes(zip);
+        Directory.CreateDirectory(Path.Combine(target, ".arena-install-cache"));
+        File.WriteAllBytes(Path.Combine(target, ".arena-install-cache", "base.zip.part"), bytes.Take(bytes.Length / 2).ToArray());
         var manifest = await _engine.FetchClientInstallManifestAsync(_url + "client-install.json", CancellationToken.None);
         var result = await _engine.InstallFullClientAsync(manifest, new ClientInstallOptions { TargetDirectory = target }, _progress, CancellationToken.None);
         Assert.True(result.Success, result.Message);
