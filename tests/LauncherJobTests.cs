@@ -34,6 +34,9 @@ public sealed class LauncherJobTests : IDisposable
         Directory.Delete(_data, true);
     }
 
+    /// <summary>The game client stand-in, built beside the tests by the README's test command.</summary>
+    private static string GameClientExe => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "l2.exe");
+
     private string AddPack(string name, params string[] entries)
     {
         var zip = Path.Combine(_data, "packs", name + ".zip");
@@ -108,6 +111,58 @@ public sealed class LauncherJobTests : IDisposable
         Assert.Equal(1, sync.DeletedCount);
         Assert.Equal("version 2", File.ReadAllText(Path.Combine(target, "system", "notes.txt")));
         Assert.False(File.Exists(Path.Combine(target, "system", "old.dat")));
+    }
+
+    [Fact]
+    public async Task LauncherSelfUpdate_RefusesBadHashThenSwapsAndRestarts()
+    {
+        var exe = LauncherEngine.ExecutablePath;
+        var served = Path.Combine(_data, "launcher", "ArenaPvPLauncher.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(served)!);
+        File.WriteAllText(served, "tampered");
+        File.WriteAllText(Path.Combine(_data, "launcher", "version.txt"), "99.0");
+        var config = new LauncherConfig { GameDirectory = Path.Combine(_data, "none"), ManifestUrl = _url + "manifest.json" };
+        var stale = (await _engine.CheckAndSyncAsync(config, _progress, CancellationToken.None)).RemoteLauncher!;
+        // The stand-in game client serves as the new launcher; the stale entry's hash no longer matches it.
+        File.Copy(GameClientExe, served, true);
+        await Assert.ThrowsAsync<InvalidDataException>(() => _engine.ApplyLauncherUpdateAsync(config, stale, _progress, CancellationToken.None));
+        Assert.False(File.Exists(exe + ".new") || File.Exists(exe + ".old"));
+
+        var launched = Path.Combine(LauncherEngine.ExecutableDirectory, "launched.txt");
+        File.Delete(launched);
+        var remote = (await _engine.CheckAndSyncAsync(config, _progress, CancellationToken.None)).RemoteLauncher!;
+        try
+        {
+            var result = await _engine.ApplyLauncherUpdateAsync(config, remote, _progress, CancellationToken.None);
+            Assert.True(result.LauncherSelfUpdating);
+            Assert.Equal(File.ReadAllBytes(served), File.ReadAllBytes(exe));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(launched), 10000));
+        }
+        finally
+        {
+            if (File.Exists(exe + ".old"))
+            {
+                File.Delete(exe);
+                File.Move(exe + ".old", exe);
+            }
+        }
+    }
+
+    [Fact]
+    public async Task Launch_StartsManifestExeInGameFolder()
+    {
+        var bin = Path.Combine(_data, "game", "bin");
+        Directory.CreateDirectory(bin);
+        File.Copy(GameClientExe, Path.Combine(bin, "game.exe"));
+        using var form = new MainForm();
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        ((LauncherConfig)typeof(MainForm).GetField("_config", flags)!.GetValue(form)!).GameDirectory = Path.Combine(_data, "game");
+        typeof(MainForm).GetField("_lastManifest", flags)!.SetValue(form, new UpdateManifest { LaunchExe = "bin/game.exe", LaunchArgs = "-lang es" });
+        typeof(MainForm).GetField("_cabinetSession", flags)!.SetValue(form, new CabinetAuthResponse { Cabinet = new CabinetAccount(), GameAccounts = [new CabinetGameAccount()] });
+        await (Task)typeof(MainForm).GetMethod("LaunchGameAsync", flags)!.Invoke(form, null)!;
+        var launched = Path.Combine(bin, "launched.txt");
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(launched), 10000));
+        Assert.Equal("args: -lang es | cwd: " + bin, File.ReadAllText(launched).Trim());
     }
 
     [Fact]
