@@ -161,7 +161,7 @@ public sealed class LauncherJobTests : IDisposable
         typeof(MainForm).GetField("_cabinetSession", flags)!.SetValue(form, new CabinetAuthResponse { Cabinet = new CabinetAccount(), GameAccounts = [new CabinetGameAccount()] });
         await (Task)typeof(MainForm).GetMethod("LaunchGameAsync", flags)!.Invoke(form, null)!;
         var launched = Path.Combine(bin, "launched.txt");
-        Assert.True(SpinWait.SpinUntil(() => File.Exists(launched), 10000));
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(launched) && File.ReadAllText(launched).EndsWith("\n"), 10000));
         Assert.Equal("args: -lang es | cwd: " + bin, File.ReadAllText(launched).Trim());
     }
 
