@@ -108,9 +108,9 @@ public sealed partial class LauncherEngine
     /// <summary>
     /// Returns settings from launcher.json, repairing them along the way, or fresh defaults. Each
     /// migration step copies values from a new LauncherConfig and saves at once, so a repaired file
-    /// can be written up to three times in one call. Any exception, including malformed JSON or a
-    /// failed save during migration, discards the file's contents and falls back to defaults, which
-    /// are not saved here.
+    /// can be written up to three times in one call; a failed save keeps the repaired settings for
+    /// this run. Any other exception, such as malformed JSON, discards the file's contents and falls
+    /// back to defaults, which are not saved here.
     /// </summary>
     public LauncherConfig LoadConfig()
     {
@@ -140,7 +140,7 @@ public sealed partial class LauncherEngine
                         cfg.ServerHost = defaultCfg.ServerHost;
                         cfg.LoginPort = defaultCfg.LoginPort;
                         cfg.GamePort = defaultCfg.GamePort;
-                        SaveConfig(cfg);
+                        SaveConfigToDirectory(ExecutableDirectory, cfg);
                     }
 
                     // Migrate legacy :41819 website urls or fix empty website url
@@ -150,7 +150,7 @@ public sealed partial class LauncherEngine
                         // A blank website URL, or one that still carries the legacy port, is
                         // replaced by the default and saved.
                         cfg.WebsiteUrl = new LauncherConfig().WebsiteUrl;
-                        SaveConfig(cfg);
+                        SaveConfigToDirectory(ExecutableDirectory, cfg);
                     }
 
                     if (string.IsNullOrWhiteSpace(cfg.DiscordAppId))
@@ -158,7 +158,7 @@ public sealed partial class LauncherEngine
                         // An empty app id is filled from the defaults and saved, so older files
                         // gain the value without user action.
                         cfg.DiscordAppId = new LauncherConfig().DiscordAppId;
-                        SaveConfig(cfg);
+                        SaveConfigToDirectory(ExecutableDirectory, cfg);
                     }
 
                     return cfg;

@@ -1227,7 +1227,8 @@ public sealed class MainForm : Form
         if (res == null) return null;
         try
         {
-            using var stream = asm.GetManifestResourceStream(res);
+            // The stream stays open: GDI+ reads from it for as long as the image lives.
+            var stream = asm.GetManifestResourceStream(res);
             return stream != null ? Image.FromStream(stream) : null;
         }
         catch { return null; }
