@@ -627,19 +627,19 @@ public sealed partial class LauncherEngine
 
         if (manifest.Launcher is not null)
         {
-            var l = manifest.Launcher;
+            var launcher = manifest.Launcher;
             // Without both a hash and a URL the entry is ignored, so the version alone can never
             // trigger an update.
-            if (string.IsNullOrWhiteSpace(l.Sha256) || string.IsNullOrWhiteSpace(l.Url))
+            if (string.IsNullOrWhiteSpace(launcher.Sha256) || string.IsNullOrWhiteSpace(launcher.Url))
             {
                 // skip launcher update safely if fields are missing
             }
             else
             {
-                launcherUpdateAvailable = await NeedsLauncherUpdateAsync(l, ct);
+                launcherUpdateAvailable = await NeedsLauncherUpdateAsync(launcher, ct);
                 if (launcherUpdateAvailable)
                 {
-                    remoteLauncher = l;
+                    remoteLauncher = launcher;
                 }
             }
         }

@@ -36,7 +36,7 @@ public sealed class MainForm : Form
     private static readonly Color PanelDeep = Color.FromArgb(240, 7, 10, 18);
 
     // Corporate arena accents
-    private static readonly Color BorderGold = Color.FromArgb(0, 212, 255); // Repurpose legacy gold reference as electric blue structural border
+    private static readonly Color BorderBlue = Color.FromArgb(0, 212, 255); // Electric blue structural border
     private static readonly Color AccentGold = Color.FromArgb(240, 190, 79);
     private static readonly Color AccentGoldBright = Color.FromArgb(255, 217, 120);
     private static readonly Color BorderSubtle = Color.FromArgb(30, 255, 255, 255);
@@ -173,7 +173,7 @@ public sealed class MainForm : Form
     private readonly KineticBrandTitle _titleLabel;
     private readonly Label _subtitleLabel;
     private readonly Button _navWebsiteBtn;
-    private readonly Button _navRegisterBtn;
+    private readonly Button _navCabinetBtn;
     private readonly Button _navRankingsBtn;
     private readonly Button _navBossesBtn;
     private readonly Button _navDonateBtn;
@@ -310,13 +310,13 @@ public sealed class MainForm : Form
         {
             var g = e.Graphics;
             // Corporate Electric Pulse Pulse Bar
-            using var omnisBrush = new LinearGradientBrush(new Rectangle(0, headerPanel.Height - 2, headerPanel.Width, 2), PureBlue, MutantRed, 0f);
+            using var pulseBrush = new LinearGradientBrush(new Rectangle(0, headerPanel.Height - 2, headerPanel.Width, 2), PureBlue, MutantRed, 0f);
             // Two-pixel strip along the header's bottom edge. The brush rectangle matches the
             // filled strip, so the gradient spans its full width. InterpolationColors replaces the
             // plain blue-to-red blend with five stops: blue at the left, near-white at the centre
             // (0.5) and red at the right. GDI+ requires the positions to start at 0, end at 1 and
             // equal the number of colours.
-            var omniBlend = new ColorBlend
+            var pulseBlend = new ColorBlend
             {
                 Colors = [
                     PureBlue,
@@ -327,8 +327,8 @@ public sealed class MainForm : Form
                 ],
                 Positions = [0f, 0.36f, 0.5f, 0.64f, 1f]
             };
-            omnisBrush.InterpolationColors = omniBlend;
-            g.FillRectangle(omnisBrush, 0, headerPanel.Height - 2, headerPanel.Width, 2);
+            pulseBrush.InterpolationColors = pulseBlend;
+            g.FillRectangle(pulseBrush, 0, headerPanel.Height - 2, headerPanel.Width, 2);
         };
 
         // Round logo
@@ -364,8 +364,8 @@ public sealed class MainForm : Form
         // OpenWebsiteUrl adds.
         _navWebsiteBtn.Click += (_, _) => OpenWebsiteUrl(_config.WebsiteUrl);
 
-        _navRegisterBtn = CreateNavButton("CABINET", new Point(534, 22), new Size(86, 32));
-        _navRegisterBtn.Click += (_, _) => OpenWebsiteUrl(_config.WebsiteUrl.TrimEnd('/') + "/?tab=account");
+        _navCabinetBtn = CreateNavButton("CABINET", new Point(534, 22), new Size(86, 32));
+        _navCabinetBtn.Click += (_, _) => OpenWebsiteUrl(_config.WebsiteUrl.TrimEnd('/') + "/?tab=account");
 
         _navRankingsBtn = CreateNavButton("RANKINGS", new Point(626, 22), new Size(90, 32));
         _navRankingsBtn.Click += (_, _) => OpenWebsiteUrl(_config.WebsiteUrl.TrimEnd('/') + "/?tab=rankings");
@@ -401,10 +401,10 @@ public sealed class MainForm : Form
         };
         _versionBadge.Paint += (_, e) =>
         {
-            using var version_pen = new Pen(Color.FromArgb(135, StatusGreen), 1f);
+            using var versionPen = new Pen(Color.FromArgb(135, StatusGreen), 1f);
             // Width and height are reduced by one because DrawRectangle covers one pixel more than
             // the given size; otherwise the right and bottom edges would fall outside the label.
-            e.Graphics.DrawRectangle(version_pen, 0, 0, _versionBadge.Width - 1, _versionBadge.Height - 1);
+            e.Graphics.DrawRectangle(versionPen, 0, 0, _versionBadge.Width - 1, _versionBadge.Height - 1);
         };
         _versionBadge.MouseDown += DragWindow;
 
@@ -420,7 +420,7 @@ public sealed class MainForm : Form
         headerPanel.Controls.Add(_titleLabel);
         headerPanel.Controls.Add(_subtitleLabel);
         headerPanel.Controls.Add(_navWebsiteBtn);
-        headerPanel.Controls.Add(_navRegisterBtn);
+        headerPanel.Controls.Add(_navCabinetBtn);
         headerPanel.Controls.Add(_navRankingsBtn);
         headerPanel.Controls.Add(_navBossesBtn);
         headerPanel.Controls.Add(_navDonateBtn);
@@ -501,8 +501,8 @@ public sealed class MainForm : Form
         };
         _cabinetBadgeLabel.Paint += (_, e) =>
         {
-            using var badge_pen = new Pen(Color.FromArgb(145, PureBlue), 1f);
-            e.Graphics.DrawRectangle(badge_pen, 0, 0, _cabinetBadgeLabel.Width - 1, _cabinetBadgeLabel.Height - 1);
+            using var badgePen = new Pen(Color.FromArgb(145, PureBlue), 1f);
+            e.Graphics.DrawRectangle(badgePen, 0, 0, _cabinetBadgeLabel.Width - 1, _cabinetBadgeLabel.Height - 1);
         };
         _cabinetBadgeLabel.Click += (_, _) => OpenWebsiteUrl(_config.WebsiteUrl.TrimEnd('/') + "/?tab=account");
 
@@ -1429,13 +1429,13 @@ public sealed class MainForm : Form
         _langEsBtn.IsSelected = es;
 
         _navWebsiteBtn.Text = LauncherI18n.T("WEBSITE", "WEB");
-        _navRegisterBtn.Text = LauncherI18n.T("CABINET", "GABINETE");
+        _navCabinetBtn.Text = LauncherI18n.T("CABINET", "GABINETE");
         _navRankingsBtn.Text = LauncherI18n.T("RANKINGS", "RANKINGS");
         _navBossesBtn.Text = LauncherI18n.T("BOSSES", "JEFES");
         _navDonateBtn.Text = LauncherI18n.T("SHOP", "TIENDA");
 
         _toolTip.SetToolTip(_navWebsiteBtn, LauncherI18n.T("Open Arena PVP Official Website", "Abrir Sitio Oficial de Arena PVP"));
-        _toolTip.SetToolTip(_navRegisterBtn, LauncherI18n.T("Open Website Cabinet & Create In-Game Accounts", "Abrir Gabinete Web y Crear Cuentas de Juego"));
+        _toolTip.SetToolTip(_navCabinetBtn, LauncherI18n.T("Open Website Cabinet & Create In-Game Accounts", "Abrir Gabinete Web y Crear Cuentas de Juego"));
         _toolTip.SetToolTip(_navRankingsBtn, LauncherI18n.T("View Live Top PvP, PK, Level & Clans", "Ver Top PvP, PK, Nivel y Clanes en Vivo"));
         _toolTip.SetToolTip(_navBossesBtn, LauncherI18n.T("Open Live Epic Raid Bosses Tracker", "Abrir Rastreador de Jefes Épicos en Vivo"));
         _toolTip.SetToolTip(_navDonateBtn, LauncherI18n.T("Open Arena Coin Shop & Donation Tiers", "Abrir Tienda de Arena Coins y Paquetes"));
@@ -2252,7 +2252,7 @@ public sealed class MainForm : Form
             BackColor = PanelSolid
         };
         tipBox.Paint += (_, ev) => {
-            using var tipPen = new Pen(Color.FromArgb(70, BorderGold), 1f);
+            using var tipPen = new Pen(Color.FromArgb(70, BorderBlue), 1f);
             ev.Graphics.DrawRectangle(tipPen, 0, 0, tipBox.Width - 1, tipBox.Height - 1);
         };
         var tipLbl = new Label
