@@ -322,7 +322,7 @@ public sealed class MainForm : Form
                     PureBlue,
                     Color.FromArgb(200, 180, 240, 255),
                     Color.FromArgb(220, 255, 255, 255),
-                    Color.FromArgb(215, 255, 92, 119),
+                    Color.FromArgb(215, MutantRedBright),
                     MutantRed
                 ],
                 Positions = [0f, 0.36f, 0.5f, 0.64f, 1f]
@@ -972,7 +972,7 @@ public sealed class MainForm : Form
         {
             Location = new Point(2, 76),
             Size = new Size(1176, 662),
-            BackColor = Color.FromArgb(204, 6, 8, 15),
+            BackColor = Color.FromArgb(204, BgDark),
             Visible = true
         };
         // Card centred horizontally in the overlay: (1176 - 460) / 2 = 358.
@@ -1263,8 +1263,8 @@ public sealed class MainForm : Form
             // The 90-degree angle makes the darkening run top to bottom over the whole window.
             using var gradientOverlay = new LinearGradientBrush(
                 new Rectangle(0, 0, Width, Height),
-                Color.FromArgb(95, 6, 8, 15), // Top dark overlay 38% alpha
-                Color.FromArgb(165, 6, 8, 15), // Bottom dark overlay 65% alpha
+                Color.FromArgb(95, BgDark), // Top dark overlay 38% alpha
+                Color.FromArgb(165, BgDark), // Bottom dark overlay 65% alpha
                 90f);
             g.FillRectangle(gradientOverlay, 0, 0, Width, Height);
         }
@@ -1275,11 +1275,11 @@ public sealed class MainForm : Form
         }
 
         // Strong corporate ambient highlights
-        DrawAmbientOrb(g, new Rectangle(-160, 140, 480, 480), Color.FromArgb(44, 0, 212, 255)); // Blue ambient left
+        DrawAmbientOrb(g, new Rectangle(-160, 140, 480, 480), Color.FromArgb(44, PureBlue)); // Blue ambient left
         // Each glow is 480 pixels wide and partly off-screen. The left one spans x -160 to 320,
         // centred at x 80; the right one starts at Width - 320, which centres it 80 pixels from
         // the right edge (x 1100 in the 1180-pixel window).
-        DrawAmbientOrb(g, new Rectangle(Width - 320, 140, 480, 480), Color.FromArgb(42, 255, 42, 75)); // Red ambient right
+        DrawAmbientOrb(g, new Rectangle(Width - 320, 140, 480, 480), Color.FromArgb(42, MutantRed)); // Red ambient right
     }
 
     /// <summary>
@@ -1828,7 +1828,7 @@ public sealed class MainForm : Form
                 PureBlue,
                 Color.FromArgb(200, 180, 240, 255),
                 Color.White,
-                Color.FromArgb(215, 255, 92, 119),
+                Color.FromArgb(215, MutantRedBright),
                 MutantRed
             ],
             Positions = [0f, 0.35f, 0.5f, 0.65f, 1f]
