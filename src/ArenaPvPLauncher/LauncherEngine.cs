@@ -1505,7 +1505,7 @@ public sealed partial class LauncherEngine
                 {
                     lastReportMs = sw.ElapsedMilliseconds;
                     // For example, in a ten-entry archive, index 4 is halfway: 5 / 10 = 0.5.
-                    var fraction = (i + (double)1) / entryCount;
+                    var fraction = (i + 1.0) / entryCount;
                     var percent = startPct + (int)((endPct - startPct) * fraction);
                     progress.Report(new UpdateProgressInfo
                     {
